@@ -19,6 +19,7 @@ static class Launcher {
   // 本機開發用的區網網址永遠排在最後，做「內網優先、外網備援」。
   private const string LanUrl = "http://192.168.1.103:24980";
   private static string Url = LanUrl;
+  static string lan = LanUrl;
 
   static bool Reachable(string u) {
     try {
@@ -40,7 +41,7 @@ static class Launcher {
       if (File.Exists(f)) { string u = File.ReadAllText(f).Trim().TrimEnd('/'); if (u.StartsWith("http://") || u.StartsWith("https://")) cand.Add(u); }
     } catch (Exception) { }
     if (!string.IsNullOrEmpty(LauncherConfig.PublicUrl)) cand.Add(LauncherConfig.PublicUrl.TrimEnd('/'));
-    cand.Add(LanUrl);
+    cand.Add(lan);
 
     string picked = null;
     var gate = new object();
@@ -79,6 +80,8 @@ static class Launcher {
     string envDir = Environment.GetEnvironmentVariable("JUNSHI_DIR");
     if (!string.IsNullOrEmpty(envDir)) dir = envDir;           // 測試用：換一個資料夾、不碰正式安裝
     dry = Environment.GetEnvironmentVariable("JUNSHI_DRY") == "1"; // 測試用：只更新、不開遊戲
+    string envLan = Environment.GetEnvironmentVariable("JUNSHI_LAN");
+    if (!string.IsNullOrEmpty(envLan)) lan = envLan;           // 測試用：區網網址換成本機的
     form = new Form();
     form.Text = "軍勢戰";
     form.ClientSize = new Size(520, 130);
@@ -123,8 +126,8 @@ static class Launcher {
 
   // 清單裡的相對路徑 → 遊戲資料夾裡的完整路徑；跑出資料夾外的一律不收。
   static string InDir(string rel) {
-    string root = Path.GetFullPath(dir).TrimEnd('\\', '/') + "\\";
-    string full = Path.GetFullPath(Path.Combine(dir, rel.Replace('/', '\\')));
+    string root = Path.GetFullPath(dir).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
+    string full = Path.GetFullPath(Path.Combine(dir, rel.Replace('/', Path.DirectorySeparatorChar)));
     if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase)) throw new Exception("清單裡的檔名不對：" + rel);
     return full;
   }
@@ -286,7 +289,7 @@ static class Launcher {
       File.WriteAllText(vpath, newVer, Encoding.ASCII);
       File.WriteAllText(Path.Combine(dir, "server_url.txt"), Url, Encoding.ASCII);   // 給遊戲內登入畫面用
       // 內網位址只有內網能到；外網一定要讓它知道連線伺服器的網址。
-      string gs = (Url == LanUrl) ? "192.168.1.103:24900" : Str(mf, "game_server");
+      string gs = (Url == lan) ? "192.168.1.103:24900" : Str(mf, "game_server");
       string gsPath = Path.Combine(dir, "game_server.txt");
       if (!string.IsNullOrEmpty(gs)) File.WriteAllText(gsPath, gs, Encoding.ASCII);
       else { try { if (File.Exists(gsPath)) File.Delete(gsPath); } catch (Exception) { } }
