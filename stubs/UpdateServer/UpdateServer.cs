@@ -46,9 +46,9 @@ static class UpdateServer {
     Console.WriteLine("更新伺服器替身：http://127.0.0.1:" + args[1] + " ← " + root);
     while (true) {
       var ctx = http.GetContext();
+      byte[] body = null;
       try {
         string raw = ctx.Request.RawUrl.Split('?')[0];
-        byte[] body = null;
         if (raw == "/manifest.json") body = Manifest();
         else {
           var segs = raw.TrimStart('/').Split('/');
@@ -56,10 +56,12 @@ static class UpdateServer {
           string f = Path.Combine(root, Path.Combine(segs));
           if (File.Exists(f)) body = File.ReadAllBytes(f);
         }
+      } catch (Exception e) { Console.Error.WriteLine(e.Message); }
+      try {                                  // 讀不到的一律回 404；客戶端斷線也不讓伺服器停
         if (body == null) ctx.Response.StatusCode = 404;
         else ctx.Response.OutputStream.Write(body, 0, body.Length);
-      } catch (Exception e) { Console.Error.WriteLine(e.Message); ctx.Response.StatusCode = 500; }
-      try { ctx.Response.Close(); } catch (Exception) { }
+        ctx.Response.Close();
+      } catch (Exception) { }
     }
   }
 }
