@@ -207,6 +207,7 @@ static class Launcher {
         if (new FileInfo(np).Length == Num(le, "size") && Sha1(np) == Str(le, "sha1")) {
           File.Move(lpath, lpath + ".old");   // 正在跑的程式檔 Windows 讓它改名，不讓它刪
           File.Move(np, lpath);
+          form.Invoke((MethodInvoker)delegate { mutex.ReleaseMutex(); });   // 先放開 mutex，新程式才不會以為已經有一支在跑
           Process.Start(lpath);
           Close(); return;
         }
