@@ -47,9 +47,9 @@ static class Launcher {
     var gate = new object();
     int left = cand.Count;
     var done = new ManualResetEvent(false);
-    foreach (string c in cand) { string cc = c; new Thread(delegate () {
-      bool ok = Reachable(cc);
-      lock (gate) { if (ok && picked == null) { picked = cc; done.Set(); } if (--left <= 0) done.Set(); }
+    foreach (string c in cand) { new Thread(delegate () {
+      bool ok = Reachable(c);
+      lock (gate) { if (ok && picked == null) { picked = c; done.Set(); } if (--left <= 0) done.Set(); }
     }) { IsBackground = true }.Start(); }
     done.WaitOne(4500);
     lock (gate) { Url = picked ?? cand[0]; }
@@ -276,8 +276,7 @@ static class Launcher {
           // 大小對不上＝連線中斷；校驗值對不上＝傳輸途中壞掉。不對就不蓋掉裡面原本能用的版本。
           if (new FileInfo(tmp).Length != Num(f, "size")) throw new Exception("下載不完整：" + rel);
           if (Sha1(tmp) != Str(f, "sha1")) { try { File.Delete(tmp); } catch (Exception) { } throw new Exception("下載的檔案內容不對（傳輸途中壞掉）：" + rel); }
-          string pp = fpath, tt = tmp;
-          Retry(delegate { if (File.Exists(pp)) File.Delete(pp); File.Move(tt, pp); });
+          Retry(delegate { if (File.Exists(fpath)) File.Delete(fpath); File.Move(tmp, fpath); });
         }
       }
       // 上一版清單裡有、新清單裡沒有的檔一律刪掉。不論有沒有要下載都做。
@@ -300,8 +299,7 @@ static class Launcher {
       Thread.Sleep(900);
       Close();
     } catch (Exception e) {
-      var exePath2 = Path.Combine(dir, "Junshi.exe");
-      Fail("更新沒有完成：" + e.Message + (File.Exists(exePath2) ? "\n\n遊戲資料夾裡的檔案可能新舊混在一起，請再開一次讓它補完。" : ""));
+      Fail("更新沒有完成：" + e.Message + (File.Exists(Path.Combine(dir, "Junshi.exe")) ? "\n\n遊戲資料夾裡的檔案可能新舊混在一起，請再開一次讓它補完。" : ""));
     }
   }
 }
