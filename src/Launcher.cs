@@ -140,15 +140,15 @@ static class Launcher {
       bool had = File.Exists(lnk);
       var t = Type.GetTypeFromProgID("WScript.Shell");
       object sh = Activator.CreateInstance(t);
-      var sc = t.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, sh, new object[] { lnk });
+      var sc = t.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, sh, new object[] { lnk });
       var st = sc.GetType();
       string icon = target + ",0";
-      if (had && string.Equals(Convert.ToString(st.InvokeMember("IconLocation", System.Reflection.BindingFlags.GetProperty, null, sc, null)), icon, StringComparison.OrdinalIgnoreCase)) return false;
-      st.InvokeMember("IconLocation", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { icon });
-      st.InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { target });
-      st.InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { dir });
-      st.InvokeMember("Description", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { "軍勢戰（開啟時會檢查是不是最新版）" });
-      st.InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, sc, null);
+      if (had && string.Equals(Convert.ToString(st.InvokeMember("IconLocation", BindingFlags.GetProperty, null, sc, null)), icon, StringComparison.OrdinalIgnoreCase)) return false;
+      st.InvokeMember("IconLocation", BindingFlags.SetProperty, null, sc, new object[] { icon });
+      st.InvokeMember("TargetPath", BindingFlags.SetProperty, null, sc, new object[] { target });
+      st.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, sc, new object[] { dir });
+      st.InvokeMember("Description", BindingFlags.SetProperty, null, sc, new object[] { "軍勢戰（開啟時會檢查是不是最新版）" });
+      st.InvokeMember("Save", BindingFlags.InvokeMethod, null, sc, null);
       return File.Exists(lnk);
     } catch (Exception e) {
       try { File.WriteAllText(Path.Combine(dir, "shortcut_error.txt"), DateTime.Now + " " + lnk + Environment.NewLine + e, Encoding.UTF8); } catch (Exception) { }
