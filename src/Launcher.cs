@@ -174,7 +174,7 @@ static class Launcher {
       if (!string.Equals(Path.GetFullPath(self), Path.GetFullPath(lpath), StringComparison.OrdinalIgnoreCase)) {
         try { File.Copy(self, lpath, true); } catch (Exception) { }   // 舊版從桌面直接開，也把啟動程式請進資料夾
       }
-      foreach (string old in new[] { lpath + ".old" }) { try { if (File.Exists(old)) File.Delete(old); } catch (Exception) { } }  // 上一個換掉的版本
+      try { if (File.Exists(lpath + ".old")) File.Delete(lpath + ".old"); } catch (Exception) { }  // 上一個換掉的版本
 
       // 桌面捷徑：沒有，或圖示不是啟動程式的，就換掉。圖示跟著啟動程式的嵌入圖示走。
       if (!dry) EnsureShortcut(lpath);
