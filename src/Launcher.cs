@@ -239,7 +239,7 @@ static class Launcher {
         todo.Add(f); total += Num(f, "size");
       }
 
-      var parts = new List<string>();
+      var lines = new List<string>();
 
       if (todo.Count == 0) {
         Say("已經是最新版（" + newVer + "），開啟遊戲……");
@@ -284,8 +284,8 @@ static class Launcher {
         try { string fpath = InDir(rel); if (File.Exists(fpath)) File.Delete(fpath); } catch (Exception) { }
       }
 
-      foreach (object o in files) { var f = (Dictionary<string, object>)o; parts.Add(Str(f, "sha1") + "\t" + Str(f, "path")); }
-      File.WriteAllLines(mfPath, parts.ToArray(), new UTF8Encoding(false));
+      foreach (object o in files) { var f = (Dictionary<string, object>)o; lines.Add(Str(f, "sha1") + "\t" + Str(f, "path")); }
+      File.WriteAllLines(mfPath, lines.ToArray(), new UTF8Encoding(false));
       File.WriteAllText(vpath, newVer, Encoding.ASCII);
       File.WriteAllText(Path.Combine(dir, "server_url.txt"), Url, Encoding.ASCII);   // 給遊戲內登入畫面用
       // 內網位址只有內網能到；外網一定要讓它知道連線伺服器的網址。
